@@ -59,7 +59,7 @@ namespace SSOAUTH
                             // Only values of the requested attribute are compared. The first value
                             // found settles the result, so with a multi-valued attribute later
                             // values are never checked.
-                            if (ldapField==field)
+                            if (String.Equals(ldapField, field, StringComparison.OrdinalIgnoreCase))
                             {
                                 // The comparison is ordinal and case-sensitive, with no trimming
                                 // on either side.
