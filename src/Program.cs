@@ -54,7 +54,7 @@ namespace SSOAUTH
                     ResultPropertyCollection fields=result.Properties;
                     foreach (String ldapField in fields.PropertyNames)
                     {
-                        foreach (Object myCollection in fields[ldapField])
+                        foreach (Object fieldValue in fields[ldapField])
                         {
                             // Only values of the requested attribute are compared. The first value
                             // found settles the result, so with a multi-valued attribute later
@@ -63,7 +63,7 @@ namespace SSOAUTH
                             {
                                 // The comparison is ordinal and case-sensitive, with no trimming
                                 // on either side.
-                                if (employeecode == myCollection.ToString())
+                                if (employeecode == fieldValue.ToString())
                                 {
                                     return 0;
                                 }
@@ -94,7 +94,7 @@ namespace SSOAUTH
                                         outputFile.WriteLine("Connection String:LDAP://" + domain + "," + domainUsername);
                                         outputFile.WriteLine("Error Message: succesfull AD login employyee code mismatch");
                                         outputFile.WriteLine("ADFIELD:  "+ldapField);
-                                        outputFile.WriteLine("ADEmployeeID:  " + myCollection.ToString());
+                                        outputFile.WriteLine("ADEmployeeID:  " + fieldValue.ToString());
                                         outputFile.WriteLine("===========End============= " + DateTime.Now);
                                     }
                                     return 4;
