@@ -23,25 +23,25 @@ namespace SSOAUTH
             var domain_name = args[5].ToString();
             // A relative path, so the log is written to the process's current working directory.
             var path = "ADSSOLog.txt";
-            String username_k=username.TrimEnd();
+            String cleanedUsername=username.TrimEnd();
             // Every underscore becomes a space, including ones inside the name, so "a_b" is
             // searched as "a b".
-            username_k = username_k.Replace("_", " ");
+            cleanedUsername = cleanedUsername.Replace("_", " ");
             // Underscores turned into spaces by the previous line can leave new trailing spaces,
             // so these are trimmed too. Example: "john_" becomes "john " and then "john".
-            while (username_k.Length > 0 && username_k.Substring(username_k.Length-1, 1)==" ")
-                username_k=username_k.Remove(username_k.Length - 1);
-            String domainUsername = domain_name+"\\"+ username_k;
+            while (cleanedUsername.Length > 0 && cleanedUsername.Substring(cleanedUsername.Length-1, 1)==" ")
+                cleanedUsername=cleanedUsername.Remove(cleanedUsername.Length - 1);
+            String domainUsername = domain_name+"\\"+ cleanedUsername;
             try
             {
                 // The bind uses the bare cleaned name, not domainUsername; that value is only
                 // written to the log.
-                DirectoryEntry entry = new DirectoryEntry("LDAP://" + domain, username_k, password);
+                DirectoryEntry entry = new DirectoryEntry("LDAP://" + domain, cleanedUsername, password);
 
                 DirectorySearcher Searcher = new DirectorySearcher(entry);
                 // The name is escaped so that characters like *, ( or ) in it match literally and
                 // cannot change the filter's meaning.
-                Searcher.Filter = "(sAMAccountName=" + EscapeLdapFilterValue(username_k) + ")";
+                Searcher.Filter = "(sAMAccountName=" + EscapeLdapFilterValue(cleanedUsername) + ")";
                 Searcher.PropertiesToLoad.Add("cn");
                 Searcher.PropertiesToLoad.Add(field);
 
@@ -80,7 +80,7 @@ namespace SSOAUTH
                                     {
                                         outputFile.WriteLine("=============Error Logging ===========");
                                         outputFile.WriteLine("===========Start============= " + DateTime.Now);
-                                        outputFile.WriteLine("Username:" + username_k);
+                                        outputFile.WriteLine("Username:" + cleanedUsername);
                                         outputFile.WriteLine("DomainUsername:" + domainUsername);
                                         // The password is never written to the log; only whether
                                         // it was passed is recorded.
@@ -113,7 +113,7 @@ namespace SSOAUTH
                     {
                         outputFile.WriteLine("=============Error Logging ===========");
                         outputFile.WriteLine("===========Start============= " + DateTime.Now);
-                        outputFile.WriteLine("Username:" + username_k);
+                        outputFile.WriteLine("Username:" + cleanedUsername);
                         outputFile.WriteLine("DomainUsername:" + domainUsername);
                         if (password != null)
                             outputFile.WriteLine("Password:*********");
@@ -140,7 +140,7 @@ namespace SSOAUTH
                     {
                         outputFile.WriteLine("=============Error Logging ===========");
                         outputFile.WriteLine("===========Start============= " + DateTime.Now);
-                        outputFile.WriteLine("Username:" + username_k);
+                        outputFile.WriteLine("Username:" + cleanedUsername);
                         outputFile.WriteLine("DomainUsername:" + domainUsername);
                         if (password != null)
                             outputFile.WriteLine("Password:*********");
@@ -166,7 +166,7 @@ namespace SSOAUTH
                 {
                     outputFile.WriteLine("=============Error Logging ===========");
                     outputFile.WriteLine("===========Start============= " + DateTime.Now);
-                    outputFile.WriteLine("Username:" + username_k);
+                    outputFile.WriteLine("Username:" + cleanedUsername);
                     outputFile.WriteLine("DomainUsername:" + domainUsername);
                     if (password != null)
                         outputFile.WriteLine("Password:*********");
