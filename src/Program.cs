@@ -15,12 +15,12 @@ namespace SSOAUTH
             // Six arguments are required in this order: user name, password, employee code,
             // domain, attribute name, domain prefix. Fewer arguments throw before the try block,
             // so nothing is logged.
-            var username = args[0].ToString();
-            var password = args[1].ToString();
-            var employeecode = args[2].ToString();
-            var domain = args[3].ToString();
-            var field = args[4].ToString();
-            var domain_name = args[5].ToString();
+            var username = args[0];
+            var password = args[1];
+            var employeecode = args[2];
+            var domain = args[3];
+            var field = args[4];
+            var domain_name = args[5];
             // A relative path, so the log is written to the process's current working directory.
             var path = "ADSSOLog.txt";
             String cleanedUsername=username.TrimEnd();
